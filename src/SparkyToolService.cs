@@ -124,7 +124,7 @@ namespace iPhoneConfigurationWebUtilityService
             
             var appPath = System.Windows.Forms.Application.ExecutablePath;
             // Keeps the directory part, e.g. "C:\app\svc.exe" becomes "C:\app".
-            appPath = appPath.Substring(0, appPath.LastIndexOf('\\'));
+            appPath = appPath.Substring(0, appPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
 
             mEventLog.WriteEntry("Setting working directory to " + appPath);
             
