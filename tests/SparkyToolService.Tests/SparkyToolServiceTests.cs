@@ -31,7 +31,7 @@ public class SparkyToolServiceTests
             var first = ServerPid(app);
             Run("kill", first.ToString()).WaitForExit();
             WaitFor(() => Has(app, "Restarted "));
-            Assert.True(Index(Entries(app), "Apple iPhone Configuration Web Utility unexpectedly exited. Restarting...") >= 0);
+            Assert.True(Has(app, "Apple iPhone Configuration Web Utility unexpectedly exited. Restarting..."));
             server = ServerPid(app);
             Assert.NotEqual(first, server);
             Assert.True(Directory.Exists("/proc/" + server));
@@ -63,8 +63,8 @@ public class SparkyToolServiceTests
         Assert.True(service.WaitForExit(30000));
 
         Assert.NotEqual(0, service.ExitCode);
-        Assert.True(Index(Entries(app), "Error migrating database. Got code 3") >= 0);
-        Assert.Equal(-1, Index(Entries(app), "Rails server started"));
+        Assert.True(Has(app, "Error migrating database. Got code 3"));
+        Assert.False(Has(app, "Rails server started"));
     }
 
     [Fact]
