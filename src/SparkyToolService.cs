@@ -91,8 +91,9 @@ namespace iPhoneConfigurationWebUtilityService
         
         private void mRailsApp_Exited(object sender, EventArgs args)
         {
-            // OnStop clears mRailsApp before killing, and each start replaces it, so only the
-            // current server's exit triggers a restart.
+            // Each exited server's handles are released. OnStop clears mRailsApp before killing,
+            // and each start replaces it, so only the current server's exit triggers a restart.
+            ((Process) sender).Dispose();
             if (sender != mRailsApp)
                 return;
             try {
@@ -112,8 +113,12 @@ namespace iPhoneConfigurationWebUtilityService
             // does not restart the server.
             Process app = mRailsApp;
             mRailsApp = null;
-            if (app != null)
-                app.Kill();
+            try {
+                if (app != null)
+                    app.Kill();
+            } catch (InvalidOperationException) {
+                // The server already exited or never started, so there is nothing to kill.
+            }
             mEventLog.WriteEntry("Service stoped");
         }
         
@@ -139,7 +144,7 @@ namespace iPhoneConfigurationWebUtilityService
         private void RunRakeDBMigrate(string workingDirectory)
         {
             try {
-                var rakeApp = new Process();
+                using var rakeApp = new Process();
                 var info = rakeApp.StartInfo;
                 info.WorkingDirectory = workingDirectory;
                 info.UseShellExecute = true;
